@@ -1,7 +1,7 @@
 /*
- * One test for each job in shared/JOBS.md, then the rules they rest on. The self-test runs the program
- * as a process; the rest drive RadioForm in this process on its own UI thread, with the station
- * stand-in served and the data folder in a temporary folder, pressing its own buttons and tray items.
+ * One test a job of shared/JOBS.md, then the rules they rest on. The self-test runs the program as a
+ * process; the rest show RadioForm in this process, with the station stand-in served, and press its
+ * own buttons and tray items. Run with XDG_DATA_HOME set to a temporary folder.
  */
 using System;
 using System.Collections.Generic;
@@ -16,20 +16,17 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
+using Json = System.Collections.Generic.Dictionary<string, object>;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SyveBex.Tests
 {
-    /// <summary>Serves the station stand-in while the tests run.</summary>
     public sealed class StationFixture : IDisposable
     {
         private readonly Process station = Process.Start("python3", JobTests.Root + "/stubs/station/station.py 8443");
 
-        public StationFixture()
-        {
-            JobTests.Until(() => { try { new TcpClient("127.0.0.1", 8443).Close(); return true; } catch (SocketException) { return false; } });
-        }
+        public StationFixture() { JobTests.Until(() => { try { new TcpClient("127.0.0.1", 8443).Close(); return true; } catch (SocketException) { return false; } }); }
 
         public void Dispose() => station.Kill();
     }
@@ -45,7 +42,7 @@ namespace SyveBex.Tests
 
         static JobTests()
         {
-            if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") == null) throw new InvalidOperationException("Set XDG_DATA_HOME to a temporary folder, as the README's test command does.");
+            if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") == null) throw new InvalidOperationException("Set XDG_DATA_HOME to a temporary folder.");
             Environment.SetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS", Map);
             Directory.CreateDirectory(Program.Data);
             Settings = Path.Combine(Program.Data, "settings.json");
@@ -61,14 +58,14 @@ namespace SyveBex.Tests
 
         private WebView2 Web => (WebView2)form.Controls[0];
         private Button Bar(int index) => (Button)form.Controls[1].Controls[index];
+        private NotifyIcon TrayIcon => (NotifyIcon)typeof(RadioForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        private void Tray(string item) => Ui(() => TrayIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick());
         private static T Ui<T>(Func<T> read) => (T)Host.Invoke(read);
         private static void Ui(Action act) => Host.Invoke(act);
         private bool Closed => Ui(() => form.IsDisposed);
         private string Script(string script) => Ui(() => Web.CoreWebView2.ExecuteScriptAsync(script)).Result;
         private bool Compact => Script("document.querySelector('.radio-home').classList.contains('is-compact')") == "true";
-        private Dictionary<string, object> Saved => new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Settings));
-        private void Tray(string item) => Ui(() => ((ToolStripMenuItem)((NotifyIcon)typeof(RadioForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == item)).PerformClick());
-        private Form Dialog => Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form));
+        private static Json Read(string file) => new JavaScriptSerializer().Deserialize<Json>(File.ReadAllText(Path.Combine(Program.Data, file)));
 
         internal static void Until(Func<bool> condition)
         {
@@ -76,10 +73,7 @@ namespace SyveBex.Tests
             Assert.True(condition());
         }
 
-        /// <summary>
-        /// One UI thread with its message loop serves every form: Mono's WinForms posts awaited
-        /// continuations to the first UI thread it saw.
-        /// </summary>
+        // One UI thread serves every form: Mono's WinForms posts awaited continuations to the first.
         private static Control StartUiThread()
         {
             Control host = null;
@@ -91,12 +85,17 @@ namespace SyveBex.Tests
             return host;
         }
 
-        /// <summary>Shows a RadioForm on the UI thread, and unless told not to, waits for the station's page.</summary>
         private void Open(bool waitForPage = true)
         {
             Ui(() => form = new RadioForm(false));
             Host.BeginInvoke((Action)form.Show);
             if (waitForPage) Until(() => Ui(() => Web.CoreWebView2?.Source ?? "").StartsWith(Station) && Script("!!document.querySelector('.radio-play')") == "true");
+        }
+
+        private void Answer(DialogResult result)
+        {
+            Until(() => Ui(() => Application.OpenForms.Count) > 1);
+            Ui(() => Application.OpenForms.Cast<Form>().First(f => f != form).DialogResult = result);
         }
 
         private static int Run(string file, string arguments, string browserFolder = null, string browserArguments = Map)
@@ -107,10 +106,10 @@ namespace SyveBex.Tests
             using (Process run = Process.Start(start)) { Assert.True(run.WaitForExit(90000)); return run.ExitCode; }
         }
 
-        private static string BrokenBrowserFolder()
+        private static string BrowserFolder(string name, bool broken)
         {
-            string folder = Directory.CreateDirectory(Path.Combine(Program.Data, "broken")).FullName;
-            File.Copy("/bin/true", Path.Combine(folder, "chromium"), true);
+            string folder = Directory.CreateDirectory(Path.Combine(Program.Data, name)).FullName;
+            if (broken) File.Copy("/bin/true", Path.Combine(folder, "chromium"), true);
             return folder;
         }
 
@@ -121,6 +120,7 @@ namespace SyveBex.Tests
             Rectangle screen = Screen.PrimaryScreen.WorkingArea;
             Assert.Equal(new Rectangle((screen.Width - 1000) / 2, (screen.Height - 730) / 2, 1000, 730), Ui(() => form.Bounds));
             Assert.Equal("TellaZo Radio Mini Pin Stop Hide", Ui(() => form.Text + " " + string.Join(" ", form.Controls[1].Controls.Cast<Control>().Select(c => c.Text))));
+            Assert.True(Ui(() => TrayIcon.Visible));
             Assert.Equal(Station + "?source=windows", Ui(() => Web.CoreWebView2.Source));
         }
 
@@ -133,7 +133,7 @@ namespace SyveBex.Tests
             Ui(() => Bar(0).PerformClick());
             Tray("Quit radio");
             Until(() => Closed);
-            Assert.Equal(800, Saved["Width"]);
+            Assert.Equal(800, Read("settings.json")["Width"]);
             Open();
             Assert.Equal(Station + "?compact=1&source=windows", Ui(() => Web.CoreWebView2.Source));
             Until(() => Compact && Ui(() => form.Size) == new Size(440, 470));
@@ -145,19 +145,14 @@ namespace SyveBex.Tests
         [Fact]
         public void RestoringSettingsClampsTheSizeKeepsOnlyOnScreenPositionsAndIgnoresAMalformedFile()
         {
-            foreach (var saved in new[] { new { Text = "{\"Width\":2000,\"Height\":100,\"Left\":40,\"Top\":50,\"Pin\":true}", Size = new Size(1800, 380), Manual = true },
-                                           new { Text = "{\"Width\":200,\"Height\":5000,\"Left\":5000,\"Top\":5000}", Size = new Size(340, 1200), Manual = false },
-                                           new { Text = "not json", Size = new Size(1000, 730), Manual = false } })
+            Func<string, string> restore = text =>
             {
-                File.WriteAllText(Settings, saved.Text);
-                using (RadioForm restored = new RadioForm(false))
-                {
-                    Assert.Equal(saved.Size, restored.Size);
-                    Assert.Equal(saved.Manual ? FormStartPosition.Manual : FormStartPosition.CenterScreen, restored.StartPosition);
-                    Assert.Equal(saved.Manual, restored.TopMost);
-                    if (saved.Manual) Assert.Equal(new Point(40, 50), restored.Location);
-                }
-            }
+                File.WriteAllText(Settings, text);
+                using (RadioForm restored = new RadioForm(false)) return restored.Size + " " + restored.StartPosition + " " + restored.Location + " " + restored.TopMost;
+            };
+            Assert.Equal("{Width=1800, Height=380} Manual {X=40,Y=50} True", restore("{\"Width\":2000,\"Height\":100,\"Left\":40,\"Top\":50,\"Pin\":true}"));
+            Assert.StartsWith("{Width=340, Height=1200} CenterScreen", restore("{\"Width\":200,\"Height\":5000,\"Left\":5000,\"Top\":5000}"));
+            Assert.StartsWith("{Width=1000, Height=730} CenterScreen", restore("not json"));
         }
 
         [Fact]
@@ -172,7 +167,7 @@ namespace SyveBex.Tests
             Tray("Mini player");
             Assert.Equal(full, Ui(() => form.Bounds));
             Until(() => !Compact);
-            Assert.Equal(false, Saved["Compact"]);
+            Assert.Equal(false, Read("settings.json")["Compact"]);
         }
 
         [Fact]
@@ -180,9 +175,9 @@ namespace SyveBex.Tests
         {
             Open();
             Ui(() => Bar(1).PerformClick());
-            Assert.True(Ui(() => form.TopMost) && Ui(() => Bar(1).Text) == "Unpin" && (bool)Saved["Pin"]);
+            Assert.True(Ui(() => form.TopMost) && Ui(() => Bar(1).Text) == "Unpin" && (bool)Read("settings.json")["Pin"]);
             Tray("Always on top");
-            Assert.True(!Ui(() => form.TopMost) && Ui(() => Bar(1).Text) == "Pin" && !(bool)Saved["Pin"]);
+            Assert.True(!Ui(() => form.TopMost) && Ui(() => Bar(1).Text) == "Pin" && !(bool)Read("settings.json")["Pin"]);
         }
 
         [Fact]
@@ -218,32 +213,19 @@ namespace SyveBex.Tests
         }
 
         [Fact]
-        public void LinksToOtherHostsAndPopUpsLeaveTheViewOnTheStation()
-        {
-            Open();
-            List<string> handled = new List<string>();
-            Ui(() => Web.CoreWebView2.NavigationStarting += (s, e) => handled.Add(e.Uri + " cancelled " + e.Cancel));
-            Ui(() => Web.CoreWebView2.NewWindowRequested += (s, e) => handled.Add(e.Uri + " handled " + e.Handled));
-            Script("document.querySelector('a[href*=news]').click(); document.querySelector('a[target]').click()");
-            Until(() => handled.Count == 2);
-            Assert.Equal(new[] { "https://news.example.org/ cancelled True", Station + "?source=popup handled True" }, handled.OrderBy(h => h));
-            Assert.Equal(Station + "?source=windows", Ui(() => Web.CoreWebView2.Source));
-        }
-
-        [Fact]
-        public void OnlyTheStationRootLoadsInTheView()
+        public void OnlyTheStationRootLoadsInTheViewAndPopUpsGoOut()
         {
             Open();
             List<string> seen = new List<string>();
             Ui(() => Web.CoreWebView2.NavigationStarting += (s, e) => seen.Add(e.Uri + (e.Cancel ? " cancelled" : "")));
-            string[] uris = { "https://other.example/", "https://radio.station.example:8443/", "https://radio.station.example/schedule", "http://radio.station.example/", Station + "?source=test" };
-            foreach (string uri in uris)
+            Ui(() => Web.CoreWebView2.NewWindowRequested += (s, e) => seen.Add(e.Uri + (e.Handled ? " handled" : "")));
+            foreach (string go in new[] { "location='https://other.example/'", "void window.open('/?source=popup')", "location='https://radio.station.example:8443/'", "location='/schedule'", "location='http://radio.station.example/'", "location='/?source=test'" })
             {
                 int count = Ui(() => seen.Count);
-                Ui(() => Web.CoreWebView2.Navigate(uri));
+                Script(go);
                 Until(() => Ui(() => seen.Count) > count);
             }
-            Assert.Equal(uris.Take(4).Select(uri => uri + " cancelled").Concat(uris.Skip(4)), seen);
+            Assert.Equal(new[] { "https://other.example/ cancelled", Station + "?source=popup handled", "https://radio.station.example:8443/ cancelled", Station + "schedule cancelled", "http://radio.station.example/ cancelled", Station + "?source=test" }, seen);
             Until(() => Ui(() => Web.CoreWebView2.Source) == Station + "?source=test");
         }
 
@@ -251,44 +233,40 @@ namespace SyveBex.Tests
         public void SelfTest()
         {
             Assert.Equal(0, Run(Root + "/stubs/start", "--smoke-test"));
-            Dictionary<string, object> result = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Program.Data, "smoke-test.json")));
-            Assert.True((bool)result["navigation"]);
-            Assert.Equal("true", result["compact"]);
-            Assert.False(File.Exists(Settings));
+            Json result = Read("smoke-test.json");
+            Assert.True((bool)result["navigation"] && (string)result["compact"] == "true");
+            Assert.True(Directory.Exists(Path.Combine(Program.Data, "qa-web-profile")) && !File.Exists(Settings));
         }
 
         [Fact]
         public void SelfTestExitCodes()
         {
-            string exe = typeof(RadioForm).Assembly.Location;
-            Assert.Equal(2, Run("mono", exe + " --smoke-test", browserArguments: ""));
-            Assert.Equal(4, Run("mono", exe + " --smoke-test", Directory.CreateDirectory(Path.Combine(Program.Data, "empty")).FullName));
-            Assert.Equal(5, Run("mono", exe + " --smoke-test", BrokenBrowserFolder()));
+            string exe = typeof(RadioForm).Assembly.Location + " --smoke-test";
+            Assert.Equal(2, Run("mono", exe, browserArguments: ""));
+            Assert.Equal(4, Run("mono", exe, BrowserFolder("empty", false)));
+            Assert.Equal(5, Run("mono", exe, BrowserFolder("broken", true)));
         }
 
         [Fact]
         public void NoBrowserRuntimeOffersTheDownloadAndCloses()
         {
-            Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", Directory.CreateDirectory(Path.Combine(Program.Data, "empty")).FullName);
+            Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", BrowserFolder("empty", false));
             Open(false);
-            Until(() => Dialog != null);
-            Ui(() => Dialog.DialogResult = DialogResult.Yes);
+            Answer(DialogResult.Yes);
             Until(() => Closed);
         }
 
         [Fact]
         public void FailuresWhileRunningAreReported()
         {
-            Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", BrokenBrowserFolder());
+            Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", BrowserFolder("broken", true));
             Open(false);
-            Until(() => Dialog != null);
-            Ui(() => Dialog.DialogResult = DialogResult.OK);
+            Answer(DialogResult.OK);
             Until(() => Closed);
             Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", null);
             Open();
             Run("pkill", "-f -- --type=renderer");
-            Until(() => Dialog != null);
-            Ui(() => Dialog.DialogResult = DialogResult.OK);
+            Answer(DialogResult.OK);
         }
 
         [Fact]

@@ -1,10 +1,8 @@
 /*
- * Stand-in for the WebView2 runtime's Core API off Windows, with only the members that the player
- * uses. The browser is Debian's Chromium, run headless and driven over the Chrome DevTools Protocol:
- * the Fetch domain pauses each main-frame document request for NavigationStarting, pop-ups are
- * reported from Page.windowOpen and closed before they load. PermissionRequested is never raised:
- * headless Chromium denies permission prompts itself and the protocol reports none. Every event is
- * raised on the caller's SynchronizationContext; the reading loop never waits on a handler.
+ * Stand-in for the WebView2 runtime's Core API off Windows, with only the members the player uses: it
+ * drives Debian's Chromium, headless, over the Chrome DevTools Protocol. Events are raised on the
+ * caller's SynchronizationContext. PermissionRequested is never raised: headless Chromium denies
+ * permission prompts itself and the protocol reports none.
  */
 using System;
 using System.Collections.Generic;
@@ -15,6 +13,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using Json = System.Collections.Generic.Dictionary<string, object>;
 
 namespace Microsoft.Web.WebView2.Core
 {
@@ -57,13 +56,12 @@ namespace Microsoft.Web.WebView2.Core
         private readonly SynchronizationContext ui = SynchronizationContext.Current;
         private readonly ClientWebSocket socket = new ClientWebSocket();
         private readonly SemaphoreSlim sending = new SemaphoreSlim(1);
-        private readonly Dictionary<int, TaskCompletionSource<Dictionary<string, object>>> replies = new Dictionary<int, TaskCompletionSource<Dictionary<string, object>>>();
+        private readonly Dictionary<int, TaskCompletionSource<Json>> replies = new Dictionary<int, TaskCompletionSource<Json>>();
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         private int lastId, status;
         private string session, frame;
         private bool failed, closed;
-        /// <summary>Called on the UI thread whenever the page may look different.</summary>
-        internal Action Changed;
+        internal Action Changed; // on the UI thread whenever the page may look different
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public string Source { get; private set; } = "about:blank";
@@ -75,10 +73,9 @@ namespace Microsoft.Web.WebView2.Core
 
         private CoreWebView2(Process browser) { this.browser = browser; }
 
-        /// <summary>
-        /// Starts the browser with its profile in the environment's folder, connects to its DevTools
-        /// address (read from stderr, which is drained from then on) and opens the one page.
-        /// </summary>
+        // Reads the DevTools address from the browser's stderr, which is drained from then on; the
+        // Fetch domain pauses each document request for NavigationStarting; pop-ups are attached
+        // paused, then closed.
         internal static async Task<CoreWebView2> StartAsync(CoreWebView2Environment environment)
         {
             string arguments = "--headless --remote-debugging-port=0 --no-sandbox --disable-gpu --no-first-run --disable-background-networking --disable-component-update --disable-sync --disable-quic --user-data-dir=\"" + environment.UserDataFolder + "\" " + Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS") + " about:blank";
@@ -94,7 +91,7 @@ namespace Microsoft.Web.WebView2.Core
             Task.Run(core.Read);
             core.frame = (string)(await core.Send("Target.createTarget", new { url = "about:blank" }))["targetId"];
             core.session = (string)(await core.Send("Target.attachToTarget", new { targetId = core.frame, flatten = true }))["sessionId"];
-            await core.Send("Target.setAutoAttach", new { autoAttach = true, waitForDebuggerOnStart = true, flatten = true }, true);
+            await core.SendTo(null, "Target.setAutoAttach", new { autoAttach = true, waitForDebuggerOnStart = true, flatten = true });
             foreach (string domain in new[] { "Page", "Network", "Inspector" }) await core.Send(domain + ".enable");
             await core.Send("Fetch.enable", new { patterns = new[] { new { resourceType = "Document" } } });
             return core;
@@ -102,22 +99,23 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri) => Send("Page.navigate", new { url = uri });
 
-        /// <summary>Returns the result as JSON text, "null" for undefined or a thrown error.</summary>
         public async Task<string> ExecuteScriptAsync(string javaScript)
         {
-            Dictionary<string, object> reply = await Send("Runtime.evaluate", new { expression = javaScript, returnByValue = true, userGesture = true });
+            Json reply = await Send("Runtime.evaluate", new { expression = javaScript, returnByValue = true, userGesture = true });
             Post(() => Changed?.Invoke());
-            Dictionary<string, object> result = (Dictionary<string, object>)reply["result"];
+            Json result = (Json)reply["result"];
             return reply.ContainsKey("exceptionDetails") || !result.ContainsKey("value") ? "null" : json.Serialize(result["value"]);
         }
 
-        /// <summary>Sends one command, to the page unless toBrowser, and returns its result.</summary>
-        internal async Task<Dictionary<string, object>> Send(string method, object parameters = null, bool toBrowser = false)
+        internal Task<Json> Send(string method, object parameters = null) => SendTo(session, method, parameters);
+
+        /// <summary>Sends a command to a session, or to the browser for null, and returns its result.</summary>
+        private async Task<Json> SendTo(string to, string method, object parameters)
         {
-            TaskCompletionSource<Dictionary<string, object>> reply = new TaskCompletionSource<Dictionary<string, object>>(TaskCreationOptions.RunContinuationsAsynchronously);
-            Dictionary<string, object> message = new Dictionary<string, object> { { "method", method }, { "params", parameters ?? new object() } };
+            TaskCompletionSource<Json> reply = new TaskCompletionSource<Json>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Json message = new Json { { "method", method }, { "params", parameters ?? new object() } };
             lock (replies) { message["id"] = ++lastId; replies[lastId] = reply; }
-            if (session != null && !toBrowser) message["sessionId"] = session;
+            if (to != null) message["sessionId"] = to;
             byte[] bytes = Encoding.UTF8.GetBytes(json.Serialize(message));
             await sending.WaitAsync().ConfigureAwait(false);
             try { await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false); }
@@ -127,7 +125,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private void Post(Action action) => ui.Post(state => action(), null);
 
-        /// <summary>Reads replies and events until the connection ends, which counts as a failure unless closed.</summary>
+        // The connection's end is a failure unless the control closed it; no handler is waited on.
         private async Task Read()
         {
             byte[] buffer = new byte[65536];
@@ -143,28 +141,29 @@ namespace Microsoft.Web.WebView2.Core
                         if (part.MessageType == WebSocketMessageType.Close) throw new IOException("DevTools closed.");
                         text.Write(buffer, 0, part.Count);
                     } while (!part.EndOfMessage);
-                    Dictionary<string, object> message = json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(text.ToArray()));
+                    Json message = json.Deserialize<Json>(Encoding.UTF8.GetString(text.ToArray()));
                     object id, error;
                     if (message.TryGetValue("id", out id))
                     {
-                        TaskCompletionSource<Dictionary<string, object>> reply;
+                        TaskCompletionSource<Json> reply;
                         lock (replies) { reply = replies[(int)id]; replies.Remove((int)id); }
                         if (message.TryGetValue("error", out error)) reply.SetException(new InvalidOperationException(json.Serialize(error)));
-                        else reply.SetResult((Dictionary<string, object>)message["result"]);
+                        else reply.SetResult((Json)message["result"]);
                     }
-                    else Handle((string)message["method"], (Dictionary<string, object>)message["params"], message.ContainsKey("sessionId") ? (string)message["sessionId"] : null);
+                    else Handle((string)message["method"], (Json)message["params"], message.ContainsKey("sessionId") ? (string)message["sessionId"] : null);
                 }
             }
             catch (Exception) { if (!closed) Post(() => ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs())); }
         }
 
-        private void Handle(string method, Dictionary<string, object> parameters, string from)
+        private void Handle(string method, Json parameters, string from)
         {
             if (method == "Target.attachedToTarget")
             {
-                // Any page but the view's own is a pop-up, attached paused before it loads; it is closed.
-                Dictionary<string, object> target = (Dictionary<string, object>)parameters["targetInfo"];
-                if ((string)target["type"] == "page" && (string)target["targetId"] != frame) Send("Target.closeTarget", new { targetId = target["targetId"] }, true);
+                Json target = (Json)parameters["targetInfo"];
+                if ((string)target["type"] != "page" || (string)target["targetId"] == frame) return;
+                SendTo(null, "Target.closeTarget", new { targetId = target["targetId"] });
+                SendTo((string)parameters["sessionId"], "Runtime.runIfWaitingForDebugger", null);
                 return;
             }
             if (from != session) return;
@@ -173,7 +172,7 @@ namespace Microsoft.Web.WebView2.Core
                 case "Fetch.requestPaused":
                     object requestId = parameters["requestId"];
                     if ((string)parameters["frameId"] != frame) { Send("Fetch.continueRequest", new { requestId }); break; }
-                    CoreWebView2NavigationStartingEventArgs starting = new CoreWebView2NavigationStartingEventArgs { Uri = (string)((Dictionary<string, object>)parameters["request"])["url"] };
+                    CoreWebView2NavigationStartingEventArgs starting = new CoreWebView2NavigationStartingEventArgs { Uri = (string)((Json)parameters["request"])["url"] };
                     Post(() =>
                     {
                         NavigationStarting?.Invoke(this, starting);
@@ -182,10 +181,10 @@ namespace Microsoft.Web.WebView2.Core
                     });
                     break;
                 case "Network.responseReceived":
-                    if ((string)parameters["type"] == "Document" && (string)parameters["frameId"] == frame) status = (int)((Dictionary<string, object>)parameters["response"])["status"];
+                    if ((string)parameters["type"] == "Document" && (string)parameters["frameId"] == frame) status = (int)((Json)parameters["response"])["status"];
                     break;
                 case "Page.frameNavigated":
-                    Dictionary<string, object> navigated = (Dictionary<string, object>)parameters["frame"];
+                    Json navigated = (Json)parameters["frame"];
                     if ((string)navigated["id"] != frame) break;
                     Source = (string)navigated["url"];
                     failed = navigated.ContainsKey("unreachableUrl") || status >= 400;
@@ -205,11 +204,10 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
-        /// <summary>Asks the browser to close, and ends it if it has not within three seconds.</summary>
         internal void Close()
         {
             closed = true;
-            Send("Browser.close", null, true);
+            SendTo(null, "Browser.close", null);
             if (!browser.WaitForExit(3000)) browser.Kill();
         }
     }

@@ -6,7 +6,8 @@ import functools, http.server, os, ssl, subprocess, sys, tempfile
 
 here = os.path.dirname(os.path.abspath(__file__))
 port = int(sys.argv[1]) if len(sys.argv) > 1 else 8443
-key, cert = os.path.join(tempfile.mkdtemp(), "key.pem"), os.path.join(tempfile.mkdtemp(), "cert.pem")
+folder = tempfile.mkdtemp()
+key, cert = folder + "/key.pem", folder + "/cert.pem"
 subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "1", "-subj", "/CN=radio.station.example",
                 "-keyout", key, "-out", cert], check=True, capture_output=True)
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
