@@ -73,7 +73,7 @@ namespace SyveBex
             }
             TopMost = preferences.Pin;
             // Seeds fullBounds so that Save has the full-size bounds when the window starts
-            // already in compact mode.
+            // already in compact mode; Shown seeds it again once a centred window has its place.
             fullBounds = Bounds;
             string iconFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "radio.ico");
             if (File.Exists(iconFile)) Icon = new Icon(iconFile);
@@ -105,7 +105,7 @@ namespace SyveBex
             ResizeEnd += (s, e) => Save();
             // Browser setup runs once the window is visible; Initialize catches its own exceptions
             // because this handler is async void.
-            Shown += async (s, e) => await Initialize();
+            Shown += async (s, e) => { fullBounds = Bounds; await Initialize(); };
             UpdateButtons();
         }
 

@@ -127,7 +127,11 @@ namespace SyveBex.Tests
         [Fact]
         public void RememberTheWindowInCompactModeWithItsFullBounds()
         {
+            File.WriteAllText(Settings, "{\"Compact\":true}");
             Open();
+            Rectangle screen = Screen.PrimaryScreen.WorkingArea;
+            Ui(() => Bar(0).PerformClick());
+            Assert.Equal(new Point((screen.Width - 1000) / 2, (screen.Height - 730) / 2), Ui(() => form.Location));
             Ui(() => form.Bounds = new Rectangle(100, 120, 800, 600));
             Ui(() => Bar(1).PerformClick());
             Ui(() => Bar(0).PerformClick());
