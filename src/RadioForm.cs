@@ -171,14 +171,14 @@ namespace SyveBex
                             string state = await core.ExecuteScriptAsync("JSON.stringify({title:document.title,player:!!document.querySelector('.radio-play'),version:document.querySelector('.radio-word')?.textContent})");
                             await SendCommand("compact");
                             await Task.Delay(300);
-                            string mini = await core.ExecuteScriptAsync("document.querySelector('.radio-home')?.classList.contains('is-compact')");
+                            string compactState = await core.ExecuteScriptAsync("document.querySelector('.radio-home')?.classList.contains('is-compact')");
                             await SendCommand("full");
                             TopMost = true; TopMost = false;
-                            File.WriteAllText(Path.Combine(Program.Data, "smoke-test.json"), new JavaScriptSerializer().Serialize(new { navigation = e.IsSuccess, runtime = version, identity = state, compact = mini, utc = DateTime.UtcNow }));
+                            File.WriteAllText(Path.Combine(Program.Data, "smoke-test.json"), new JavaScriptSerializer().Serialize(new { navigation = e.IsSuccess, runtime = version, identity = state, compact = compactState, utc = DateTime.UtcNow }));
                             // Exit code 0 needs a successful navigation, a "true" somewhere in the
                             // page state, and the compact check returning exactly the text "true";
                             // anything else gives 2.
-                            Environment.ExitCode = e.IsSuccess && state.Contains("true") && mini == "true" ? 0 : 2;
+                            Environment.ExitCode = e.IsSuccess && state.Contains("true") && compactState == "true" ? 0 : 2;
                         }
                         catch (Exception ex) { File.WriteAllText(Path.Combine(Program.Data, "smoke-test.json"), ex.GetType().Name + ": " + ex.Message); Environment.ExitCode = 3; }
                         finally { quitting = true; Close(); }
